@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net;
-using System.IO;
 using System.Collections.Specialized;
 using Newtonsoft.Json.Linq;
 using System.Web;
@@ -143,7 +142,7 @@ namespace Mock3
                 Console.WriteLine("테스트를 시작합니다.");
                 Thread.Sleep(1000);
                 Console.WriteLine("1. State 수행 요청 : create");
-                var result_create = HttpGetSync("create", 2.0);
+                HttpGetSync("create", 2.0);
                 if(create.call_count == 0)
                 {
                     Console.WriteLine("Microservice가 호출되지 않았습니다");
@@ -153,7 +152,7 @@ namespace Mock3
                 Console.WriteLine("----------------------------------------------------------------------");
                 Console.WriteLine("2. State 수행 요청 : add");
 
-                var result_add = HttpGetSync("add", 1.0);
+                HttpGetSync("add", 1.0);
                 if (add.call_count == 0)
                 {
                     Console.WriteLine("Microservice가 호출되지 않았습니다");
@@ -163,7 +162,7 @@ namespace Mock3
                 Console.WriteLine("----------------------------------------------------------------------");
                 Console.WriteLine("3. State 수행 요청 : fetch");
 
-                var result_fetch = HttpGetSync("fetch", 1.0);
+                HttpGetSync("fetch", 1.0);
                 if (fetch.call_count == 0)
                 {
                     Console.WriteLine("Microservice가 호출되지 않았습니다");
@@ -248,12 +247,11 @@ namespace Mock3
             HttpListenerContext httpContext = (HttpListenerContext)c;
             HttpListenerRequest request = httpContext.Request;
             String path = request.Url.Segments[1].TrimEnd('/').ToLower();
-            var bodyStream = new StreamReader(request.InputStream, request.ContentEncoding);
             NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(request.Url.Query);
 
             if (path == name)
             {
-                Dictionary<string, object> inputdata = input;
+                Dictionary<string, object> inputdata;
                 if(inputlist.Count == 0)
                 {
                     inputdata = input;
