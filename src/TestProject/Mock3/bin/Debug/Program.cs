@@ -242,9 +242,8 @@ namespace Mock3
         }
 
 
-        private void HandleRequest(object c)
+        private void HandleRequest(HttpListenerContext httpContext)
         {
-            HttpListenerContext httpContext = (HttpListenerContext)c;
             HttpListenerRequest request = httpContext.Request;
             String path = request.Url.Segments[1].TrimEnd('/').ToLower();
             NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(request.Url.Query);
@@ -274,15 +273,15 @@ namespace Mock3
                 }
                 else
                 {
-                    foreach(var key in nameValueCollection)
+                    foreach(string key in nameValueCollection)
                     {
-                        if (!inputdata.ContainsKey((string)key))
+                        if (!inputdata.ContainsKey(key))
                         {
                             WrongQuery(request.Url.OriginalString, inputdata);
                         }
-                        else if (inputdata[(string)key].ToString() != nameValueCollection[(string)key])
+                        else if (inputdata[key].ToString() != nameValueCollection[key])
                         {
-                            WrongQueryValue((string)key, nameValueCollection[(string)key], inputdata[(string)key].ToString());
+                            WrongQueryValue(key, nameValueCollection[key], inputdata[key].ToString());
                         }
                     }
                 }
@@ -312,7 +311,7 @@ namespace Mock3
             }
 
             JObject jObject = JObject.FromObject(outputdata);
-            Console.WriteLine(String.Format("{0}", jObject.ToString()));
+            Console.WriteLine(jObject.ToString());
             byte[] buffer = Encoding.UTF8.GetBytes(jObject.ToString());
             response.OutputStream.Write(buffer, 0, buffer.Length);
             response.StatusCode = (int)HttpStatusCode.OK;
